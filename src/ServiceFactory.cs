@@ -247,7 +247,7 @@ namespace ALNOVIK.ESB
 
         private static Type GetContract(ProviderConfigInfo config)
         {
-            var key = config.ContractAssembly.ToString();
+            var key = string.Format("{0}:{1}", config.ContractAssembly, config.QualifiedContractName);
             var value = s_CacheManager[key] as Type;
             if (value == null)
             {
