@@ -7,10 +7,7 @@ namespace ALNOVIK.Framework.Utility
     {
         public static void EnsurePath(string path)
         {
-            if (!Directory.Exists(path))
-            {
-                Directory.CreateDirectory(path);
-            }
+            Directory.CreateDirectory(path);
         }
 
         public static string GetFullPath(string path)
