@@ -21,6 +21,7 @@ namespace ALNOVIK.ESB
         private static readonly MemoryCache s_CacheManager;
         private static readonly TagInfo[] s_DefaultTags;
         private static readonly string s_EsbServiceAddress;
+        private static ChannelFactory<IEsbService> s_EsbServiceChannelFactory;
         private static readonly Type s_EsbServiceImplementationType;
         private static readonly string s_Folder;
         private static readonly object s_SyncLock;
@@ -98,6 +99,7 @@ namespace ALNOVIK.ESB
             var factory = Activator.CreateInstance(ccfType, providerConfig.ConfigName, config, null) as ChannelFactory;
             var channel = ccfType.InvokeMember("CreateChannel", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, factory, null);
 
+            using (factory)
             using (channel as IDisposable)
             {
                 return contract.InvokeMember(method, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, channel, parameters);
@@ -113,13 +115,21 @@ namespace ALNOVIK.ESB
         {
             if (s_EsbServiceImplementationType == null)
             {
-                var binding = new NetTcpBinding
+                lock (s_SyncLock)
                 {
-                    TransactionFlow = true,
-                    TransferMode = TransferMode.Streamed
-                };
+                    if (s_EsbServiceChannelFactory == null)
+                    {
+                        var binding = new NetTcpBinding
+                        {
+                            TransactionFlow = true,
+                            TransferMode = TransferMode.Streamed
+                        };
 
-                return new ChannelFactory<IEsbService>(binding, new EndpointAddress(s_EsbServiceAddress)).CreateChannel();
+                        s_EsbServiceChannelFactory = new ChannelFactory<IEsbService>(binding, new EndpointAddress(s_EsbServiceAddress));
+                    }
+                }
+
+                return s_EsbServiceChannelFactory.CreateChannel();
             }
             else
             {
@@ -260,7 +270,7 @@ namespace ALNOVIK.ESB
 
                         var policy = new CacheItemPolicy
                         {
-                            SlidingExpiration = TimeSpan.FromMinutes(1)
+                            SlidingExpiration = ObjectCache.NoSlidingExpiration
                         };
 
                         s_CacheManager.Add(key, value, policy);
@@ -315,6 +325,7 @@ namespace ALNOVIK.ESB
                 var factory = Activator.CreateInstance(ccfType, providerConfig.ConfigName, config, null) as ChannelFactory;
                 var channel = ccfType.InvokeMember("CreateChannel", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, factory, null);
 
+                using (factory)
                 using (channel as IDisposable)
                 {
                     contract.InvokeMember(method, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance, null, channel, parameters);
@@ -381,7 +392,7 @@ namespace ALNOVIK.ESB
             {
                 foreach (var tag in tags)
                 {
-                    map.Add(tag.Name, tag);
+                    map[tag.Name] = tag;
                 }
             }
 

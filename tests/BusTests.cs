@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using ALNOVIK.ESB.Configuration;
 using ALNOVIK.ESB.Contracts;
 using Example.Contracts;
@@ -59,9 +61,10 @@ namespace ALNOVIK.ESB.Tests
         }
 
         [Fact]
-        public void CreateServiceCallerByTagsCarriesTheDefaultTag()
+        public void CreateServiceCallerByTagsMergesTheCallerTagsOverTheDefaults()
         {
             Assert.Equal(13, ServiceBuilder.CreateServiceCaller<ICalculator>(new TagInfo { Name = "caller", Value = "tests" }).Add(6, 7));
+            Assert.Throws<FaultException>(() => ServiceBuilder.CreateServiceCaller<ICalculator>(new TagInfo { Name = "zone", Value = "other" }).Add(6, 7));
         }
 
         [Fact]
@@ -117,6 +120,13 @@ namespace ALNOVIK.ESB.Tests
             Assert.Equal(3, ServiceBuilder.CreateServiceCaller<ICalculator>().Add(1, 2));
             ServiceBuilder.CreateEventInvoker<INotifier>().Notify(text);
             Assert.Contains("5355 " + text, RecordingListener.Received);
+
+            // A minute and a half without calls, then the contract is used again without loading its assembly again.
+            Func<int> loaded = () => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.GetName().Name == "Example.Contracts");
+            int count = loaded();
+            Thread.Sleep(TimeSpan.FromSeconds(90));
+            ServiceBuilder.CreateEventInvoker<INotifier>().Notify(text);
+            Assert.Equal(count, loaded());
         }
     }
 }

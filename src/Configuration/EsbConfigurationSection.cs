@@ -13,7 +13,7 @@ namespace ALNOVIK.ESB.Configuration
 
         public static EsbConfigurationSection GetConfig()
         {
-            return ConfigurationManager.GetSection(SectionName) as EsbConfigurationSection;
+            return (ConfigurationManager.GetSection(SectionName) as EsbConfigurationSection) ?? new EsbConfigurationSection();
         }
 
         [ConfigurationProperty(c_ConfigFolderProperty, IsRequired = false, DefaultValue = "app_esb")]
