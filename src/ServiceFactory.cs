@@ -115,17 +115,20 @@ namespace ALNOVIK.ESB
         {
             if (s_EsbServiceImplementationType == null)
             {
-                lock (s_SyncLock)
+                if (s_EsbServiceChannelFactory == null)
                 {
-                    if (s_EsbServiceChannelFactory == null)
+                    lock (s_SyncLock)
                     {
-                        var binding = new NetTcpBinding
+                        if (s_EsbServiceChannelFactory == null)
                         {
-                            TransactionFlow = true,
-                            TransferMode = TransferMode.Streamed
-                        };
+                            var binding = new NetTcpBinding
+                            {
+                                TransactionFlow = true,
+                                TransferMode = TransferMode.Streamed
+                            };
 
-                        s_EsbServiceChannelFactory = new ChannelFactory<IEsbService>(binding, new EndpointAddress(s_EsbServiceAddress));
+                            s_EsbServiceChannelFactory = new ChannelFactory<IEsbService>(binding, new EndpointAddress(s_EsbServiceAddress));
+                        }
                     }
                 }
 
