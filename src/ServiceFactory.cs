@@ -189,7 +189,7 @@ namespace ALNOVIK.ESB
 
                                 while (true)
                                 {
-                                    int length = binaryFile.FileStream.Read(buffer, 0, 2 * 1024);
+                                    int length = binaryFile.FileStream.Read(buffer, 0, buffer.Length);
                                     if (length == 0)
                                     {
                                         break;
@@ -361,7 +361,7 @@ namespace ALNOVIK.ESB
 
                         while (true)
                         {
-                            int length = binaryFile.FileStream.Read(buffer, 0, 2 * 1024);
+                            int length = binaryFile.FileStream.Read(buffer, 0, buffer.Length);
                             if (length == 0)
                             {
                                 break;
